@@ -78,7 +78,7 @@ namespace FileSplitter
         {
             m_SourceFolder = SourceFolder;
             m_CacheSize = CacheSize;
-            m_FileName = SourceFolder + "\\" + Path.GetFileName(SourceFolder);
+            m_FileName = SourceFolder + Path.DirectorySeparatorChar + Path.GetFileName(SourceFolder);
             if (CacheSize == 0)
                 m_CacheSize = 7340032;
         }
@@ -86,10 +86,12 @@ namespace FileSplitter
         public void BeginMerge()//开始合并
         {
             m_TimeStart = DateTime.Now;
-            merge();
+            m_tdMerger = new Thread(new ThreadStart(merge));//在合并线程中合并
+            m_tdMerger.Start();
         }
         public void AbortMerge()//终止合并
         {
+            m_tdMerger.Abort();
         }
 
         private void merge()//合并用的方法
@@ -117,7 +119,7 @@ namespace FileSplitter
                 {
                     for (int i = 0; i < Files.Length; i++)
                     {
-                        m_FSIn = new FileStream(m_SourceFolder + "\\" + i.ToString() + ".txt", FileMode.Open, FileAccess.Read);//对每个txt进行操作
+                        m_FSIn = new FileStream(m_SourceFolder + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(m_FileName) + i.ToString("000") + ".txt", FileMode.Open, FileAccess.Read);//对每个txt进行操作
                         m_bReaderFSIn = new BinaryReader(m_FSIn);
                         if (m_CacheSize > m_FSIn.Length - m_FSIn.Position)
                             m_CacheSize = (uint)(m_FSIn.Length - m_FSIn.Position);

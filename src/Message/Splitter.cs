@@ -88,15 +88,17 @@ namespace FileSplitter
 
             if (m_FileSize < m_SizeLimit)
                 m_SizeLimit = (uint)m_FileSize;//如果需要分割的文件小于要读取的大小则实际读取的为文件的大小
-            m_OutDir= m_DestinationFolder + "\\" + Path.GetFileName(m_FileName);
+            m_OutDir= m_DestinationFolder + Path.DirectorySeparatorChar + Path.GetFileName(m_FileName);
         }
         public void BeginSplit()//开始分割
         {
             m_TimeStart = DateTime.Now;
-            split();
+            m_tdSplitter = new Thread(new ThreadStart(split));//在分割线程中分割
+            m_tdSplitter.Start();
         }
         public void AbortSplit()//终止分割
         {
+            m_tdSplitter.Abort();
         }
         #endregion
 
@@ -149,11 +151,11 @@ namespace FileSplitter
                 do
                 {
                     if (Index <= 9)
-                        m_fsOut = new FileStream(m_OutDir + "\\" + Path.GetFileNameWithoutExtension(m_FileName) + "00" + Index.ToString() + ".txt", FileMode.Create);
+                        m_fsOut = new FileStream(m_OutDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(m_FileName) + "00" + Index.ToString() + ".txt", FileMode.Create);
                     else if (Index <= 99)
-                        m_fsOut = new FileStream(m_OutDir + "\\" + Path.GetFileNameWithoutExtension(m_FileName) + "0" + Index.ToString() + ".txt", FileMode.Create);
+                        m_fsOut = new FileStream(m_OutDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(m_FileName) + "0" + Index.ToString() + ".txt", FileMode.Create);
                     else
-                        m_fsOut = new FileStream(m_OutDir + "\\" + Path.GetFileNameWithoutExtension(m_FileName) + Index.ToString() + ".txt", FileMode.Create);//创建对应的文件
+                        m_fsOut = new FileStream(m_OutDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(m_FileName) + Index.ToString() + ".txt", FileMode.Create);//创建对应的文件
                     do//在文件没到大小之前将其读进去
                     {
                         if (m_fsIn.Length - m_fsIn.Position < buffer.Length)//剩下的比缓冲区的小,就是文件的最后一部分
