@@ -97,15 +97,13 @@ namespace FileSplitter
         private void merge()//合并用的方法
         {
             DirectoryInfo dir = new DirectoryInfo(m_SourceFolder);//获取文件夹
-            FileInfo[] Files = dir.GetFiles("*.txt");//建立文件信息集合 获取文件数组
+            FileInfo[] Files = dir.Exists ? dir.GetFiles("*.txt") : new FileInfo[0];//建立文件信息集合 获取文件数组 文件夹不存在就是没有文件
 
             m_FileSize = 0;
             foreach (FileInfo f in Files)
             {
                 m_FileSize += f.Length;//计算总长度比如就是一个个文件计算  加起来
             }
-            m_FSout = new FileStream(m_FileName, FileMode.Create);//输出文件名
-            m_bWriterFSOut = new BinaryWriter(m_FSout);
             if (Files.Length == 0)
             {
                 m_MergeErrorMessage = "No Files Found!!!";
@@ -117,6 +115,8 @@ namespace FileSplitter
                 int readed = 0;
                 try
                 {
+                    m_FSout = new FileStream(m_FileName, FileMode.Create);//输出文件名
+                    m_bWriterFSOut = new BinaryWriter(m_FSout);
                     for (int i = 0; i < Files.Length; i++)
                     {
                         m_FSIn = new FileStream(m_SourceFolder + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(m_FileName) + i.ToString("000") + ".txt", FileMode.Open, FileAccess.Read);//对每个txt进行操作

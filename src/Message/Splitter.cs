@@ -116,15 +116,19 @@ namespace FileSplitter
             catch (Exception) { Thread.Sleep(250); }
             finally
             {
-                m_fsIn.Close();
-                m_fsOut.Close();
-                string[] AutoFolders = Directory.GetFiles(m_OutDir, "*.txt");
-
-                foreach (string d in AutoFolders)
+                if (m_fsIn != null)
+                    m_fsIn.Close();
+                if (m_fsOut != null)//已经开始写分割文件才删除
                 {
-                    File.Delete(d);
+                    m_fsOut.Close();
+                    string[] AutoFolders = Directory.GetFiles(m_OutDir, "*.txt");
+
+                    foreach (string d in AutoFolders)
+                    {
+                        File.Delete(d);
+                    }
+                    Directory.Delete(m_OutDir, false);
                 }
-                Directory.Delete(m_OutDir, false);
             }
         }
 
@@ -136,18 +140,18 @@ namespace FileSplitter
                 m_CacheSize = m_SizeLimit;
             buffer = new byte[m_CacheSize];
             int Index=0;
-            m_fsIn = new FileStream(m_FileName, FileMode.Open, FileAccess.Read);
-            m_bReader = new BinaryReader(m_fsIn);
-            if (!Directory.Exists(m_OutDir))
-                Directory.CreateDirectory(m_OutDir);
-            else
-            {
-                Directory.Delete(m_OutDir, true);
-                Directory.CreateDirectory(m_OutDir);
-            }
             int readed=0;
             try
             {
+                m_fsIn = new FileStream(m_FileName, FileMode.Open, FileAccess.Read);
+                m_bReader = new BinaryReader(m_fsIn);
+                if (!Directory.Exists(m_OutDir))
+                    Directory.CreateDirectory(m_OutDir);
+                else
+                {
+                    Directory.Delete(m_OutDir, true);
+                    Directory.CreateDirectory(m_OutDir);
+                }
                 do
                 {
                     if (Index <= 9)
@@ -160,14 +164,14 @@ namespace FileSplitter
                     {
                         if (m_fsIn.Length - m_fsIn.Position < buffer.Length)//剩下的比缓冲区的小,就是文件的最后一部分
                             buffer = new byte[m_fsIn.Length - m_fsIn.Position];//最后一个缓冲区大小就是剩下的大小
-                        readed = m_bReader.Read(buffer, 0, buffer.Length);//读头缓存区的大小
+                        readed = m_bReader.Read(buffer, 0, (int)Math.Min(buffer.Length, m_SizeLimit - m_fsOut.Position));//读缓存区的大小 但不超过这个文件剩下的大小
                         m_bWriter = new BinaryWriter(m_fsOut);
                         m_bWriter.Write(buffer, 0, readed);//写入相应缓存大小的数据
                         m_Written += readed;//这个文件每写入一次就增加写入的值
                         m_Progress = (uint)((m_Written * 100.0f) / m_FileSize);
                         OnPartialSplitDone(EventArgs.Empty);//有一部分行完毕就发事件
                     } while (m_fsOut.Position < m_SizeLimit && m_fsIn.Position < m_FileSize);
-                    //当文件到达文件大小（用缓冲区的大小作为计量单位）或则把文件读完与退出
+                    //当文件到达文件大小或则把文件读完与退出
                     m_bWriter.BaseStream.Close();//文件完毕就关闭
                     m_Written = m_fsIn.Position;//因为有可能文件最后的长度比缓冲区小所以就要特殊对待
                     Index++;//当前是第几个文件

@@ -39,7 +39,7 @@ namespace FileSplitter
         private string Split(string file, uint partSize)//分割并等待完成 返回分割文件所在的文件夹
         {
             ManualResetEvent done = new ManualResetEvent(false);
-            Splitter splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 0, partSize);
+            Splitter splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 600, partSize);//缓冲区大小不是分割大小的整数倍
             splitter.partialSplitDone += delegate { m_Progress = splitter.Progress; };
             splitter.SplitDone += delegate { done.Set(); };
             splitter.BeginSplit();
@@ -71,18 +71,46 @@ namespace FileSplitter
             Assert.Equal(100, m_Progress);
         }
 
+        private static string MergeError(string folder)//合并并等待错误事件 返回错误信息
+        {
+            Merger merger = new Merger(folder, 0);
+            ManualResetEvent failed = new ManualResetEvent(false);
+            merger.MergeError += delegate { failed.Set(); };
+            merger.BeginMerge();
+            Assert.True(failed.WaitOne(10000));
+            return merger.MergeErrorMessage;
+        }
+
         [Fact]
         public void MergeOfAFolderWithoutPartsReportsAnError()
         {
             string empty = Path.Combine(m_Dir, "empty");
             Directory.CreateDirectory(empty);
-            Merger merger = new Merger(empty, 0);
-            ManualResetEvent failed = new ManualResetEvent(false);
-            merger.MergeError += delegate { failed.Set(); };
-            merger.BeginMerge();
-            Assert.True(failed.WaitOne(10000));
-            Assert.Equal("No Files Found!!!", merger.MergeErrorMessage);
+            Assert.Equal("No Files Found!!!", MergeError(empty));
             Assert.True(WaitFor(() => !File.Exists(Path.Combine(empty, "empty"))));
+            Assert.Equal("No Files Found!!!", MergeError(Path.Combine(m_Dir, "missing")));
+            string parts = Split(MakeFile(2500), 1000);
+            Directory.CreateDirectory(Path.Combine(parts, "data.bin"));//合并的输出文件无法创建
+            Assert.NotNull(MergeError(parts));
+        }
+
+        [Fact]
+        public void SplitReportsAnErrorWhenItCannotReadOrWrite()
+        {
+            string file = MakeFile(2500);
+            File.WriteAllText(Path.Combine(m_Dir, "out"), "");//目的文件夹的位置是一个文件
+            Splitter splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 0, 1000);
+            ManualResetEvent failed = new ManualResetEvent(false);
+            splitter.SplitError += delegate { failed.Set(); };
+            splitter.BeginSplit();
+            Assert.True(failed.WaitOne(10000));
+            File.Delete(Path.Combine(m_Dir, "out"));
+            splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 0, 1000);
+            File.Delete(file);//开始分割前源文件不见了
+            failed.Reset();
+            splitter.SplitError += delegate { failed.Set(); };
+            splitter.BeginSplit();
+            Assert.True(failed.WaitOne(10000));
         }
 
         [Fact]
