@@ -94,23 +94,25 @@ namespace FileSplitter
             Assert.NotNull(MergeError(parts));
         }
 
-        [Fact]
-        public void SplitReportsAnErrorWhenItCannotReadOrWrite()
+        private string SplitError(string file)//分割并等待错误事件 返回错误信息
         {
-            string file = MakeFile(2500);
-            File.WriteAllText(Path.Combine(m_Dir, "out"), "");//目的文件夹的位置是一个文件
             Splitter splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 0, 1000);
             ManualResetEvent failed = new ManualResetEvent(false);
             splitter.SplitError += delegate { failed.Set(); };
             splitter.BeginSplit();
             Assert.True(failed.WaitOne(10000));
+            return splitter.SplitErrorMessage;
+        }
+
+        [Fact]
+        public void SplitReportsAnErrorWhenItCannotReadOrWrite()
+        {
+            string file = MakeFile(2500);
+            File.WriteAllText(Path.Combine(m_Dir, "out"), "");//目的文件夹的位置是一个文件
+            Assert.NotNull(SplitError(file));
             File.Delete(Path.Combine(m_Dir, "out"));
-            splitter = new Splitter(file, Path.Combine(m_Dir, "out"), 0, 1000);
-            File.Delete(file);//开始分割前源文件不见了
-            failed.Reset();
-            splitter.SplitError += delegate { failed.Set(); };
-            splitter.BeginSplit();
-            Assert.True(failed.WaitOne(10000));
+            File.Delete(file);//源文件不见了
+            Assert.NotNull(SplitError(file));
         }
 
         [Fact]
