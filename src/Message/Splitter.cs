@@ -121,11 +121,11 @@ namespace FileSplitter
                 if (m_fsOut != null)//已经开始写分割文件才删除
                 {
                     m_fsOut.Close();
-                    string[] AutoFolders = Directory.GetFiles(m_OutDir, "*.txt");
+                    string[] PartFiles = Directory.GetFiles(m_OutDir, "*.txt");
 
-                    foreach (string d in AutoFolders)
+                    foreach (string f in PartFiles)
                     {
-                        File.Delete(d);
+                        File.Delete(f);
                     }
                     Directory.Delete(m_OutDir, false);
                 }
